@@ -1,0 +1,42 @@
+namespace Dorsatec.Agora.Update
+{
+    using System;
+    using System.Linq;
+    using System.ServiceProcess;
+
+    public static class MyExtensionService
+    {
+        //получение службы Agora 
+        public static ServiceController GetService()
+        {
+            return ServiceController.GetServices().Where(x => x.ServiceName == "Agora").Single();
+        }
+        //старт службы с ожиданием отклика и проверкой на включенность
+        public static void StartAndWaitService(this ServiceController serviceController)
+        {
+            try
+            {
+             serviceController.Start();
+             serviceController.WaitForStatus(ServiceControllerStatus.Running);
+            }
+            catch
+            {
+                Console.WriteLine("Служба уже включена");
+            }
+
+        }
+        //остановка службы с ожиданием отклика и проверкой на выключенность 
+        public static void StopAndWaitService(this ServiceController serviceController)
+        {
+            try
+            {
+            serviceController.Stop();
+            serviceController.WaitForStatus(ServiceControllerStatus.Stopped);
+            }
+            catch
+            {
+                Console.WriteLine("Служба уже выключена");
+            }
+        }
+    }
+}

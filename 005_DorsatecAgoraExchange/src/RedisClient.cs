@@ -1,0 +1,128 @@
+using Dorsatec.Agora.Exchange;
+using ServiceStack.Redis;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace Dorsatec.Agora.Exchange
+{
+    public class RedisClient : IDisposable
+    {
+        const string KEEPALIVE = "keepalive";
+
+        private BasicRedisClientManager manager;
+
+        Dictionary<IRedisSubscription, DateTime> subscriptions;
+
+        public RedisClient()
+        {
+            manager = new BasicRedisClientManager(Configuration.CurrentConfiguration.Redis.Host);
+
+            subscriptions = new Dictionary<IRedisSubscription, DateTime>();
+        }
+
+        public void Subscribe(
+            string channel,
+            Action<string, string> onMessageReceived,
+            Action<string> onSubscribe = null,
+            long keepalive = -1)
+        {
+            using (IRedisClient client = manager.GetClient())
+            {
+                IRedisSubscription subscription = client.CreateSubscription();
+
+                // Registered before subscribing so the keepalive check and Unsubscribe can find
+                // this subscription.
+                subscriptions.Add(subscription, DateTime.Now);
+
+                subscription.OnMessage += (ch, message) =>
+                {
+                    // Any message, keepalive included, refreshes the timestamp that the keepalive
+                    // task checks.
+                    subscriptions[subscription] = DateTime.Now;
+
+                    if (message != KEEPALIVE)
+                    {
+                        onMessageReceived(ch, message);
+                    }
+                };
+
+                if (onSubscribe != null)
+                    subscription.OnSubscribe += onSubscribe;
+
+                // A negative value (the default -1) turns keepalive off; zero publishes with no
+                // pause between messages.
+                if (keepalive > -1)
+                {
+                    bool timedout = false;
+
+                    new Task(new Action(() =>
+                    {
+                        // The loop ends once no message has been seen for 1.5 intervals; with
+                        // keepalive = 10 the last message must be newer than 15 seconds.
+                        while (subscriptions[subscription] > DateTime.Now - TimeSpan.FromSeconds(keepalive * 1.5))
+                        {
+                            try
+                            {
+                                // Publishing uses its own client, because the subscribing
+                                // connection is blocked.
+                                using (IRedisClient publishClient = manager.GetClient())
+                                {
+                                    publishClient.PublishMessage(channel, KEEPALIVE);
+                                }
+                            }
+                            catch { break; }
+
+                            Thread.Sleep(TimeSpan.FromSeconds(keepalive));
+                        }
+
+                        try
+                        {
+                            // Set before unsubscribing so the OnUnSubscribe handler can tell a
+                            // timeout from an ordinary unsubscribe.
+                            timedout = true;
+                            subscription.UnSubscribeFromAllChannels();
+                        }
+                        catch (IOException) { }
+                        finally
+                        {
+                            // Runs even if unsubscribing throws, so a dropped subscription does
+                            // not stay in the dictionary.
+                            subscriptions.Remove(subscription);
+                            subscription = null;
+                        }
+                    })).Start();
+
+                    subscription.OnUnSubscribe += (ch) =>
+                    {
+                        if (timedout)
+                        {
+                            throw new TimeoutException(
+                                string.Format("Subscription to '{0}' did not receive KEEPALIVE for {1} seconds.", 
+                                    channel, keepalive));
+                        }
+                    };
+                }
+
+                // SubscribeToChannels blocks this thread while the subscription is active, so the
+                // handlers and the keepalive task must be attached before it is called.
+                subscription.SubscribeToChannels(channel);
+            }
+        }
+
+        public void Unsubscribe(params string[] channels)
+        {
+            foreach (IRedisSubscription s in subscriptions.Keys)
+            {
+                s.UnSubscribeFromChannels(channels);
+            }
+        }
+
+        public void Dispose()
+        {
+            manager.Dispose();
+        }
+    }
+}
