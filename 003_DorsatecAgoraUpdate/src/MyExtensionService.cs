@@ -6,10 +6,10 @@ namespace Dorsatec.Agora.Update
 
     public static class MyExtensionService
     {
-        //получение службы Agora 
+        //получение службы обмена DorsatecExchange
         public static ServiceController GetService()
         {
-            return ServiceController.GetServices().Where(x => x.ServiceName == "Agora").Single();
+            return ServiceController.GetServices().Where(x => x.ServiceName == "DorsatecExchange").Single();
         }
         //старт службы с ожиданием отклика и проверкой на включенность
         public static void StartAndWaitService(this ServiceController serviceController)
