@@ -18,6 +18,8 @@ namespace Dorsatec.Agora.Exchange
             var newWidth = 1000;
             var newHight = 1000;
             var failImages = new List<FileInfo>();
+            // Enumerated once, so the objects that failed are the ones left out below.
+            images = images.ToList();
             foreach (var image in images)
             {
                 try
