@@ -1,0 +1,39 @@
+using System.Collections.Concurrent;
+using System.Threading;
+using Dorsatec.Agora.Exchange;
+using StackExchange.Redis;
+using Xunit;
+
+namespace Dorsatec.Agora.Exchange.Tests
+{
+    /// <summary>
+    /// Against the redis-server on loopback, found through the host of serviceEndpoint.
+    /// </summary>
+    public class RedisClientTests
+    {
+        [Fact]
+        public void SubscribeGetsImportButNotKeepaliveAndUnsubscribeEndsIt()
+        {
+            using (var agora = new Agora())
+            using (var publisher = ConnectionMultiplexer.Connect("localhost"))
+            using (var redis = new RedisClient())
+            {
+                var channel = RedisChannel.Literal("redis-test");
+                var messages = new BlockingCollection<string>();
+                var subscribed = new ManualResetEventSlim();
+                var subscriber = new Thread(() => redis.Subscribe("redis-test", (ch, message) => messages.Add(message), ch => subscribed.Set(), 1));
+                subscriber.Start();
+                Assert.True(subscribed.Wait(10000));
+
+                Thread.Sleep(2500); // keepalive messages pass meanwhile, once a second
+                publisher.GetSubscriber().Publish(channel, "import");
+                Assert.True(messages.TryTake(out string got, 10000));
+                Assert.Equal("import", got);
+
+                redis.Unsubscribe("redis-test");
+                Assert.True(subscriber.Join(10000));
+                Assert.Empty(messages);
+            }
+        }
+    }
+}
