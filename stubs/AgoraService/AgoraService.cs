@@ -125,8 +125,10 @@ namespace Dorsatec.Agora.Stubs
         {
             var updates = new DirectoryInfo(Path.Combine(data, "updates"));
             var newest = updates.Exists ? updates.GetFiles("*.zip").OrderByDescending(f => f.LastWriteTimeUtc).FirstOrDefault() : null;
-            string version = newest == null ? null : Path.GetFileNameWithoutExtension(newest.Name);
-            return Encoding.UTF8.GetBytes(newest == null ? "{}" : JsonConvert.SerializeObject(new { version, file = "/updates/" + newest.Name }));
+            if (newest == null)
+                return Encoding.UTF8.GetBytes("{}");
+            string version = Path.GetFileNameWithoutExtension(newest.Name);
+            return Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new { version, file = "/updates/" + newest.Name }));
         }
     }
 }
