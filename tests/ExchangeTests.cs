@@ -113,6 +113,25 @@ namespace Dorsatec.Agora.Exchange.Tests
         }
 
         [Fact]
+        public void ImportRunGoesOnAfterAnImportFails()
+        {
+            // Without import/, the copy fails in the import made on subscribing and again in the
+            // one that follows the error.
+            Directory.Delete(exchange.importFolder);
+            File.WriteAllText(Path.Combine(agora.Data, "outbox", "1.xml"), new string('x', 300));
+            File.WriteAllText(Path.Combine(agora.Data, "outbox", "2.xml"), new string('x', 300));
+            var run = new Thread(exchange.ImportRun) { IsBackground = true };
+            run.Start();
+            try
+            {
+                Assert.True(SpinWait.SpinUntil(() => Directory.GetFiles(exchange.importCompleteFolder).Length == 2, 10000));
+                Thread.Sleep(1000);
+                Assert.True(run.IsAlive);
+            }
+            finally { run.Abort(); }
+        }
+
+        [Fact]
         public void CheckExchangeCatalogMakesTheSubfoldersAndFailsWithoutTheRoot()
         {
             Assert.All(exchange.GetFoldersExchange, folder => Assert.True(Directory.Exists(folder)));

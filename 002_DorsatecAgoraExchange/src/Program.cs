@@ -349,9 +349,11 @@ namespace Dorsatec.Agora.Exchange
                 finally
                 {
                     // Runs after every end of the subscription (normal, timeout or error), so one
-                    // import always happens before the 10-second wait and the resubscribe.
+                    // import always happens before the 10-second wait and the resubscribe. An
+                    // error in it is logged, so the loop goes on.
                     this.NewLog($"Performing manually-triggered import.");
-                    Import();
+                    try { Import(); }
+                    catch (Exception x) { this.NewLog($"Unexpected error occured:", x); }
 
                     this.NewLog("Sleeping for 10 seconds...");
                     Thread.Sleep(10000);
