@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Concurrent;
 using System.Threading;
 using Dorsatec.Agora.Exchange;
@@ -11,8 +12,11 @@ namespace Dorsatec.Agora.Exchange.Tests
     /// </summary>
     public class RedisClientTests
     {
-        [Fact]
-        public void SubscribeGetsImportButNotKeepaliveAndUnsubscribeEndsIt()
+        /// <summary>
+        /// Keepalive 0 publishes none and never times the subscription out.
+        /// </summary>
+        [Theory, InlineData(1), InlineData(0)]
+        public void SubscribeGetsImportButNotKeepaliveAndUnsubscribeEndsIt(long keepalive)
         {
             using (var agora = new Agora())
             using (var publisher = ConnectionMultiplexer.Connect("localhost"))
@@ -21,11 +25,15 @@ namespace Dorsatec.Agora.Exchange.Tests
                 var channel = RedisChannel.Literal("redis-test");
                 var messages = new BlockingCollection<string>();
                 var subscribed = new ManualResetEventSlim();
-                var subscriber = new Thread(() => redis.Subscribe("redis-test", (ch, message) => messages.Add(message), ch => subscribed.Set(), 1));
+                var subscriber = new Thread(() =>
+                {
+                    try { redis.Subscribe("redis-test", (ch, message) => messages.Add(message), ch => subscribed.Set(), keepalive); }
+                    catch (TimeoutException e) { messages.Add(e.Message); }
+                });
                 subscriber.Start();
                 Assert.True(subscribed.Wait(10000));
 
-                Thread.Sleep(2500); // keepalive messages pass meanwhile, once a second
+                Thread.Sleep(2500); // keepalive messages pass meanwhile, once a second where on
                 publisher.GetSubscriber().Publish(channel, "import");
                 Assert.True(messages.TryTake(out string got, 10000));
                 Assert.Equal("import", got);

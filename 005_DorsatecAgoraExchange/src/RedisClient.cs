@@ -1,7 +1,7 @@
 using Dorsatec.Agora.Exchange;
 using ServiceStack.Redis;
 using System;
-using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
@@ -14,13 +14,13 @@ namespace Dorsatec.Agora.Exchange
 
         private BasicRedisClientManager manager;
 
-        Dictionary<IRedisSubscription, DateTime> subscriptions;
+        ConcurrentDictionary<IRedisSubscription, DateTime> subscriptions;
 
         public RedisClient()
         {
             manager = new BasicRedisClientManager(Configuration.CurrentConfiguration.Redis.Host);
 
-            subscriptions = new Dictionary<IRedisSubscription, DateTime>();
+            subscriptions = new ConcurrentDictionary<IRedisSubscription, DateTime>();
         }
 
         public void Subscribe(
@@ -35,7 +35,7 @@ namespace Dorsatec.Agora.Exchange
 
                 // Registered before subscribing so the keepalive check and Unsubscribe can find
                 // this subscription.
-                subscriptions.Add(subscription, DateTime.Now);
+                subscriptions.TryAdd(subscription, DateTime.Now);
 
                 subscription.OnMessage += (ch, message) =>
                 {
@@ -52,9 +52,8 @@ namespace Dorsatec.Agora.Exchange
                 if (onSubscribe != null)
                     subscription.OnSubscribe += onSubscribe;
 
-                // A negative value (the default -1) turns keepalive off; zero publishes with no
-                // pause between messages.
-                if (keepalive > -1)
+                // Zero or a negative value (the default -1) turns keepalive off.
+                if (keepalive > 0)
                 {
                     bool timedout = false;
 
@@ -90,7 +89,7 @@ namespace Dorsatec.Agora.Exchange
                         {
                             // Runs even if unsubscribing throws, so a dropped subscription does
                             // not stay in the dictionary.
-                            subscriptions.Remove(subscription);
+                            subscriptions.TryRemove(subscription, out _);
                             subscription = null;
                         }
                     })).Start();
