@@ -24,10 +24,9 @@ namespace Dorsatec.Agora.Exchange
             {
                 try
                 {
-                    var fs = new FileStream(image.FullName, FileMode.Open);
-                    var orFoto = System.Drawing.Image.FromStream(fs);
-                    fs.Close();
-                    System.Drawing.Image scaledImage = new System.Drawing.Bitmap(newWidth, newHight);
+                    using (var fs = new FileStream(image.FullName, FileMode.Open))
+                    using (var orFoto = System.Drawing.Image.FromStream(fs))
+                    using (System.Drawing.Image scaledImage = new System.Drawing.Bitmap(newWidth, newHight))
                     using (var g = Graphics.FromImage(scaledImage))
                     {
                         g.FillRectangle(Brushes.White, 0, 0, newWidth, newHight);
@@ -66,8 +65,10 @@ namespace Dorsatec.Agora.Exchange
                                 g.DrawImage(orFoto, x, 0, z, prH);
                             }
                         }
-                        // The source file is replaced here, so the original pixels are gone after
-                        // this call.
+                        // The source stream stays open while it is drawn and is closed before the
+                        // source file is replaced here, so the original pixels are gone after this
+                        // call.
+                        fs.Close();
                         scaledImage.Save(image.FullName);
                     }
                 }
