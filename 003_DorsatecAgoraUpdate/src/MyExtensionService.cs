@@ -21,6 +21,9 @@ namespace Dorsatec.Agora.Update
             }
             catch
             {
+                //ошибка запуска передаётся дальше, если служба так и не работает
+                serviceController.Refresh();
+                if (serviceController.Status != ServiceControllerStatus.Running) throw;
                 Console.WriteLine("Служба уже включена");
             }
 
@@ -35,6 +38,9 @@ namespace Dorsatec.Agora.Update
             }
             catch
             {
+                //ошибка остановки передаётся дальше, если служба так и не остановлена
+                serviceController.Refresh();
+                if (serviceController.Status != ServiceControllerStatus.Stopped) throw;
                 Console.WriteLine("Служба уже выключена");
             }
         }

@@ -111,6 +111,9 @@ namespace Dorsatec.Agora.Update
                                 {
                                     throw new IOException("недопустимый путь в архиве: " + entry.FullName);
                                 }
+                                //каталоги из архива создаются, а записи самих каталогов не распаковываются
+                                Directory.CreateDirectory(Path.GetDirectoryName(entryPath));
+                                if (entry.Name == "") continue;
                                 int i = 0;
                                 while (true)
                                     try
@@ -123,10 +126,10 @@ namespace Dorsatec.Agora.Update
                                     catch //в случае ошибки ожидаем распаковки 5с, что-бы дать время службам, которые могут использовать файл из архива, освободить его
                                     {
                                         i++;
-                                        if (i > 24) //если попытка распаковки превышает 2 минуты - завершаем обновление с выводом в консоль
+                                        if (i > 24) //если попытка распаковки превышает 2 минуты - завершаем обновление с выводом в консоль, ошибка уходит в catch ниже, который снова запускает службу
                                         {
                                             Console.WriteLine("не удалось распаковать файл " + entry.Name);
-                                            return; 
+                                            throw;
                                         }
                                         Thread.Sleep(5000);
                                     }
@@ -146,7 +149,8 @@ namespace Dorsatec.Agora.Update
             }
             catch (Exception ex)
             {
-                  MyExtensionService.StartAndWaitService(MyExtensionService.GetService());
+                  //если служба не найдена, ошибка не прерывает цикл обновления
+                  try { MyExtensionService.StartAndWaitService(MyExtensionService.GetService()); } catch { }
                   typeLogError.GetMethod("Add").Invoke(logError, new object[] { ex.Message });
                   Console.WriteLine(ex.Message);
                 }
