@@ -25,9 +25,11 @@ namespace Dorsatec.Agora.Exchange
                 if (!EventLog.SourceExists(eventSourceName))
                     EventLog.CreateEventSource(eventSourceName, eventSourceName);
 
-                var eventLog = new EventLog();
-                eventLog.Source = eventSourceName;
-                eventLog.WriteEntry(message);
+                using (var eventLog = new EventLog())
+                {
+                    eventLog.Source = eventSourceName;
+                    eventLog.WriteEntry(message);
+                }
             }
             catch (Exception ex)
             {
