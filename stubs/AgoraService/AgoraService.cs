@@ -1,5 +1,5 @@
 // A stand-in for the web service at serviceEndpoint, which can't be had here. It answers only the
-// calls that 006_DorsatecAgoraExchange/src/Client.cs and the updater make, from a data folder:
+// calls that Client/src/Client.cs and the updater make, from a data folder:
 //   received/      the files posted to /gateways/1c/import/
 //   outbox/        what /gateways/1c/export/ hands out, the oldest file first, each once
 //   products.txt   the product names /gateways/link/search/ knows, one a line

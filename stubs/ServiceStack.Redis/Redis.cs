@@ -1,5 +1,5 @@
 // A replacement for the ServiceStack.Redis package, which NuGet does not serve here. It holds only
-// what 005_DorsatecAgoraExchange/src/RedisClient.cs calls and hands the Redis work on to
+// what RedisClient/src/RedisClient.cs calls and hands the Redis work on to
 // StackExchange.Redis.
 using System;
 using System.Collections.Concurrent;
