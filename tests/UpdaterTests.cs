@@ -18,7 +18,7 @@ namespace Dorsatec.Agora.Exchange.Tests
             {
                 Directory.CreateDirectory(Path.Combine(agora.Data, "updates"));
                 File.WriteAllText(Path.Combine(agora.Data, "updates", "3.1.zip"), "");
-                string folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "bin");
+                string folder = Path.Combine(Path.GetDirectoryName(typeof(UpdaterTests).Assembly.Location), "..", "..", "bin");
                 Assert.True(File.Exists(Path.Combine(folder, "DorsatecAgoraUpdate.exe")));
                 Assembly.Load(File.ReadAllBytes(Path.Combine(folder, "Log.dll"))).GetType("Dorsatec.Agora.Exchange.Log", true);
                 Assembly assClient = Assembly.Load(File.ReadAllBytes(Path.Combine(folder, "Client.dll")));
