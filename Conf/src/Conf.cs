@@ -49,13 +49,13 @@ namespace Dorsatec.Agora.Exchange
             {
                 const string confName = "Settings.xml";
                 fullPath = confName;
-                var assemblyName = Assembly.GetExecutingAssembly().Location;
+                var directoryPath = Assembly.GetExecutingAssembly().Location;
                 // Location can be empty when the assembly is not loaded from a file; the bare name
                 // is then used, which resolves against the current working directory.
-                if (assemblyName != "")
+                if (directoryPath != "")
                 {
-                    assemblyName = Directory.GetParent(assemblyName).ToString();
-                    fullPath = Path.Combine(assemblyName, confName);
+                    directoryPath = Directory.GetParent(directoryPath).ToString();
+                    fullPath = Path.Combine(directoryPath, confName);
                 }
             }
             // Logged before the file is read or created, so the path chosen appears even when
@@ -115,7 +115,7 @@ namespace Dorsatec.Agora.Exchange
         {
             // Throws when the element is absent; after CheckConfig every default key exists, so
             // only names outside the default list can fail here.
-            return SrcTree.Root.Element(param).Value.ToString();
+            return SrcTree.Root.Element(param).Value;
         }
 
         public void Set(string Param, string Value)
@@ -306,25 +306,17 @@ namespace Dorsatec.Agora.Exchange
         {
             get
             {
-                bool lockTaken = false;
-                object Configuration_syncRoot = null;
-
                 // The first check skips the lock once the instance exists; the second check inside
                 // the lock keeps two threads from both building the configuration.
                 if (instance == null)
                 {
-                    try
+                    lock (syncRoot)
                     {
-                        // The lock object is copied into a local before entering, so the finally
-                        // block exits the same object that was entered, and only when lockTaken is
-                        // true.
-                        System.Threading.Monitor.Enter(Configuration_syncRoot = syncRoot, ref lockTaken);
                         if (instance == null)
                         {
                             instance = new Configuration();
                         }
                     }
-                    finally { if (lockTaken) System.Threading.Monitor.Exit(Configuration_syncRoot); }
                 }
 
                 return instance;
