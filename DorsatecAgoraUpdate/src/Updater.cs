@@ -38,7 +38,7 @@ namespace Dorsatec.Agora.Update
                 //получение службы
                     ServiceController service = MyExtensionService.GetService();
                 //клиент
-                WebClient client = new WebClient();
+                WebClient webClient = new WebClient();
                 //чтение клиента
                 byte[] rawClientAssembly = File.ReadAllBytes(RootPathCombine("Client.dll"));
                 //загрузка клиента
@@ -59,27 +59,27 @@ namespace Dorsatec.Agora.Update
                 //чтение параметра времени обновления
                 timeSleepUpdate = Convert.ToInt32(typeConf.GetMethod("Get").Invoke(conf, new object[] { "sleepUpdate" }));
                 //объект клиента
-                object client1 = Activator.CreateInstance(typeClient, new object[] {
+                object client = Activator.CreateInstance(typeClient, new object[] {
                         (string)typeConf.GetMethod("Get").Invoke(conf, new object[]{"serviceEndpoint"}),
                         (string)typeConf.GetMethod("Get").Invoke(conf, new object[]{"serviceToken"})});                
                 //вызов метода клиента для проверки выполнения echo
-                HttpStatusCode echo = (HttpStatusCode)typeClient.GetMethod("Echo").Invoke(client1, null);
+                HttpStatusCode echo = (HttpStatusCode)typeClient.GetMethod("Echo").Invoke(client, null);
                 if (echo != HttpStatusCode.OK) throw new Exception(echo.ToString());
                 //вызов метода клиента для поиска обновлений
-                object update1 = typeClient.GetMethod("SearchUpdate").Invoke(client1, null);
+                object update = typeClient.GetMethod("SearchUpdate").Invoke(client, null);
                 //версия из файла патча
-                string versionUpdate1 = (string)typeUpdateService.InvokeMember("version", BindingFlags.GetProperty, null, update1, null);
+                string versionUpdate = (string)typeUpdateService.InvokeMember("version", BindingFlags.GetProperty, null, update, null);
                 //файл из файла патча
-                string file1 = (string)typeUpdateService.InvokeMember("file", BindingFlags.GetProperty, null, update1, null);
+                string file = (string)typeUpdateService.InvokeMember("file", BindingFlags.GetProperty, null, update, null);
 
-                    Console.WriteLine(versionUpdate1 + "  " + (string)typeConf.GetMethod("Get").Invoke(conf, new object[] { "versionBuild" }));
+                    Console.WriteLine(versionUpdate + "  " + (string)typeConf.GetMethod("Get").Invoke(conf, new object[] { "versionBuild" }));
 
-                if (versionUpdate1 != (string)typeConf.GetMethod("Get").Invoke(conf, new object[] { "versionBuild" })) //проверка на наличие новой версии обновления
+                if (versionUpdate != (string)typeConf.GetMethod("Get").Invoke(conf, new object[] { "versionBuild" })) //проверка на наличие новой версии обновления
                 {
                     //путь для скачивания патча
-                    string path = RootPathCombine(Path.GetFileName(file1));
+                    string path = RootPathCombine(Path.GetFileName(file));
                     //определяем расширение файла
-                    string extension = Path.GetExtension(file1);
+                    string extension = Path.GetExtension(file);
                     //проверяем на принадлежность к формату ZIP
                     if (extension == ".zip")
                     {
@@ -88,7 +88,7 @@ namespace Dorsatec.Agora.Update
                             File.Delete(path);//проверка на наличие файла патча
                         }
                        //запуск скачивания файла патча
-                        client.DownloadFile((string)typeConf.GetMethod("Get").Invoke(conf, new object[] { "serviceEndpoint" }) + file1, path);
+                        webClient.DownloadFile((string)typeConf.GetMethod("Get").Invoke(conf, new object[] { "serviceEndpoint" }) + file, path);
                         Console.WriteLine("download");
                         //остановка процесса службы с ожиданием завершения
                         MyExtensionService.StopAndWaitService(service);
@@ -136,7 +136,7 @@ namespace Dorsatec.Agora.Update
                             }
                         }
                         //запись обновленных данных в файл конфиг
-                        typeConf.GetMethod("Set").Invoke(conf, new object[] { "versionBuild", versionUpdate1 });
+                        typeConf.GetMethod("Set").Invoke(conf, new object[] { "versionBuild", versionUpdate });
                         typeConf.GetMethod("Save").Invoke(conf, null);
                         Console.WriteLine("запись в конфиг");
                         //старт службы
