@@ -43,8 +43,7 @@ namespace Dorsatec.Agora.Exchange
             client.DefaultRequestHeaders.Add("Authentication", "Token " + token);
             // Ten minutes, so that large uploads and exports are not cut off by the shorter
             // default timeout.
-            var time = new TimeSpan(0, 10, 0);
-            client.Timeout = time;
+            client.Timeout = new TimeSpan(0, 10, 0);
             return client;
         }
 
@@ -155,10 +154,10 @@ namespace Dorsatec.Agora.Exchange
             string gateway = "/gateways/link/search/";
             try
             {
-                var resquest = new ProductImage();
-                resquest.content_type = "product.image";
-                resquest.uuid = filenames;
-                var json = JsonConvert.SerializeObject(resquest, Formatting.Indented);
+                var request = new ProductImage();
+                request.content_type = "product.image";
+                request.uuid = filenames;
+                var json = JsonConvert.SerializeObject(request, Formatting.Indented);
                 Console.WriteLine(json);
                 var content = new StringContent(json);
                 

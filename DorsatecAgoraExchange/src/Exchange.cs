@@ -64,10 +64,10 @@ namespace Dorsatec.Agora.Exchange
         /// </summary>
         public String NameArchiveExport { get { return String.Format("{0}.zip", CountExport.ToString()); } }
         public string PathFileExport { get { return Path.Combine(exportFolder, NameArchiveExport); } }
-        public string PathFileExportComplite { get { return Path.Combine(exportCompleteFolder, NameArchiveExport); } }
+        public string PathFileExportComplete { get { return Path.Combine(exportCompleteFolder, NameArchiveExport); } }
         public String NameArchiveImport { get { return String.Format("{0}.xml", CountImport.ToString()); } }
         public string PathFileImport { get { return Path.Combine(importFolder, NameArchiveImport); } }
-        public string PathFileImportComplite { get { return Path.Combine(importCompleteFolder, NameArchiveImport); } }
+        public string PathFileImportComplete { get { return Path.Combine(importCompleteFolder, NameArchiveImport); } }
 
 
         /// <summary>
@@ -112,7 +112,7 @@ namespace Dorsatec.Agora.Exchange
             {
                 // Advances until the name is free in both folders, so an earlier archive is never
                 // overwritten. Each step saves the configuration.
-                while (File.Exists(PathFileExport) || File.Exists(PathFileExportComplite))
+                while (File.Exists(PathFileExport) || File.Exists(PathFileExportComplete))
                 {
                     CountExport += 1;
                 }
@@ -139,7 +139,7 @@ namespace Dorsatec.Agora.Exchange
 
                 if (statusCode == HttpStatusCode.OK)
                 {
-                    File.Move(PathFileExport, PathFileExportComplite);
+                    File.Move(PathFileExport, PathFileExportComplete);
                 }
             }
         }
@@ -263,19 +263,19 @@ namespace Dorsatec.Agora.Exchange
             {
                 // Skips every number already used in either folder, so a download never overwrites
                 // an earlier one.
-                while (File.Exists(PathFileImportComplite) || File.Exists(PathFileImport))
+                while (File.Exists(PathFileImportComplete) || File.Exists(PathFileImport))
                 {
                     CountImport += 1;
                 }
                 // Downloads into complete/import first, then copies the file to import, so a copy
                 // is kept after the import folder is consumed.
-                var statusCome = client.Get(PathFileImportComplite);
-                if (statusCome == HttpStatusCode.OK && File.Exists(PathFileImportComplite))
+                var statusCode = client.Get(PathFileImportComplete);
+                if (statusCode == HttpStatusCode.OK && File.Exists(PathFileImportComplete))
                 {
-                    File.Copy(PathFileImportComplite, PathFileImport);
+                    File.Copy(PathFileImportComplete, PathFileImport);
                 }
 
-                this.NewLog("Import status: " + statusCome.ToString() + (File.Exists(PathFileImportComplite) ? Environment.NewLine + "File created: " + PathFileImportComplite : ""));
+                this.NewLog("Import status: " + statusCode.ToString() + (File.Exists(PathFileImportComplete) ? Environment.NewLine + "File created: " + PathFileImportComplete : ""));
             }
         }
 
@@ -333,7 +333,7 @@ namespace Dorsatec.Agora.Exchange
                             },
                             channel =>
                             {
-                                this.NewLog($"Performing import after long-polling connection establishing.");
+                                this.NewLog("Performing import after long-polling connection establishing.");
                                 Import();
                             }, 10);
                     }
@@ -344,16 +344,16 @@ namespace Dorsatec.Agora.Exchange
                 }
                 catch (Exception x)
                 {
-                    this.NewLog($"Unexpected error occured:", x);
+                    this.NewLog("Unexpected error occured:", x);
                 }
                 finally
                 {
                     // Runs after every end of the subscription (normal, timeout or error), so one
                     // import always happens before the 10-second wait and the resubscribe. An
                     // error in it is logged, so the loop goes on.
-                    this.NewLog($"Performing manually-triggered import.");
+                    this.NewLog("Performing manually-triggered import.");
                     try { Import(); }
-                    catch (Exception x) { this.NewLog($"Unexpected error occured:", x); }
+                    catch (Exception x) { this.NewLog("Unexpected error occured:", x); }
 
                     this.NewLog("Sleeping for 10 seconds...");
                     Thread.Sleep(10000);
@@ -375,8 +375,7 @@ namespace Dorsatec.Agora.Exchange
             try
             {
                 if (!Directory.Exists(exchangeFolder)) { throw new Exception("Указанная директория не существует"); }
-                string[] subfolders = { preexportFolder, exportFolder, exportCompleteFolder, importFolder, importCompleteFolder, imgFolder, imgCompleteFolder };
-                foreach (var subfolder in subfolders)
+                foreach (var subfolder in GetFoldersExchange)
                 {
                     if (!Directory.Exists(subfolder))
                         Directory.CreateDirectory(subfolder);

@@ -16,7 +16,7 @@ namespace Dorsatec.Agora.Exchange
         public static IEnumerable<FileInfo> ScaleImages(this IEnumerable<FileInfo> images)
         {
             var newWidth = 1000;
-            var newHight = 1000;
+            var newHeight = 1000;
             var failImages = new List<FileInfo>();
             // Enumerated once, so the objects that failed are the ones left out below.
             images = images.ToList();
@@ -26,22 +26,22 @@ namespace Dorsatec.Agora.Exchange
                 {
                     using (var fs = new FileStream(image.FullName, FileMode.Open))
                     using (var orFoto = System.Drawing.Image.FromStream(fs))
-                    using (System.Drawing.Image scaledImage = new System.Drawing.Bitmap(newWidth, newHight))
+                    using (System.Drawing.Image scaledImage = new System.Drawing.Bitmap(newWidth, newHeight))
                     using (var g = Graphics.FromImage(scaledImage))
                     {
-                        g.FillRectangle(Brushes.White, 0, 0, newWidth, newHight);
+                        g.FillRectangle(Brushes.White, 0, 0, newWidth, newHeight);
                         g.InterpolationMode = InterpolationMode.HighQualityBicubic;
 
                         float orW = orFoto.Width;
                         float orH = orFoto.Height;
                         float prW = newWidth;
-                        float prH = newHight;
+                        float prH = newHeight;
                         // Images that already fit are centred at their own size and never
                         // enlarged.
                         if (orW <= prW && orH <= prH)
                         {
                             int destX = (newWidth - orFoto.Width) / 2;
-                            int destY = (newHight - orFoto.Height) / 2;
+                            int destY = (newHeight - orFoto.Height) / 2;
                             g.DrawImage(orFoto, destX, destY, orFoto.Width, orFoto.Height);
                         }
                         else
@@ -52,7 +52,7 @@ namespace Dorsatec.Agora.Exchange
                             if ((orW / orH) > (prW / prH))
                             {
                                 float z = orH * (prW / orW);
-                                float y = ((float)prH - z) / 2;
+                                float y = (prH - z) / 2;
                                 // Offsets below one pixel snap to the edge.
                                 if (y < 1) y = 0;
                                 g.DrawImage(orFoto, 0, y, prW, z);
@@ -60,7 +60,7 @@ namespace Dorsatec.Agora.Exchange
                             else
                             {
                                 float z = orW * (prH / orH);
-                                float x = ((float)prW - z) / 2;
+                                float x = (prW - z) / 2;
                                 if (x < 1) x = 0;
                                 g.DrawImage(orFoto, x, 0, z, prH);
                             }

@@ -1,6 +1,5 @@
 using System;
 using System.ServiceProcess;
-using Dorsatec.Agora.Exchange;
 
 namespace Dorsatec.Agora.Exchange
 {

@@ -25,7 +25,7 @@ namespace Dorsatec.Agora.Exchange
             HttpStatusCode serviceStatus = exchange.Echo();
             if (serviceStatus == HttpStatusCode.Forbidden || serviceStatus == HttpStatusCode.NotFound)
             {
-                Log.Add(String.Format("{0}", serviceStatus.ToString()));
+                Log.Add(serviceStatus.ToString());
                 Environment.Exit(0);
             }
             // All three loops share one Exchange instance, including its counters and penalty

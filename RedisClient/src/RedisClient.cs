@@ -1,4 +1,3 @@
-using Dorsatec.Agora.Exchange;
 using ServiceStack.Redis;
 using System;
 using System.Collections.Concurrent;
@@ -57,7 +56,7 @@ namespace Dorsatec.Agora.Exchange
                 {
                     bool timedout = false;
 
-                    new Task(new Action(() =>
+                    new Task(() =>
                     {
                         // The loop ends once no message has been seen for 1.5 intervals; with
                         // keepalive = 10 the last message must be newer than 15 seconds.
@@ -92,7 +91,7 @@ namespace Dorsatec.Agora.Exchange
                             subscriptions.TryRemove(subscription, out _);
                             subscription = null;
                         }
-                    })).Start();
+                    }).Start();
 
                     subscription.OnUnSubscribe += (ch) =>
                     {
